@@ -1,6 +1,6 @@
 using System;
 
-namespace JalraRix.AlveZo.Broker
+namespace JalraRix.DPeM.Broker
 {
     internal class LogicalDevice : Device, ILogicalDevice2
     {
@@ -48,7 +48,7 @@ namespace JalraRix.AlveZo.Broker
         public int DpiLevelValue { get;  set; }
         public bool IsDPILevelSupported => _isDPILevelSupported;
 
-        public LogicalDevice(DeviceManager deviceManager, PhysicalDevice physicalDevice, dynamic comObject) : base(deviceManager, comObject)
+        public LogicalDevice(DeviceManager deviceManager, PhysicalDevice physicalDevice, object comObject) : base(deviceManager, comObject)
         {
             _parentPhysicalDevice = physicalDevice;
 
@@ -255,7 +255,7 @@ namespace JalraRix.AlveZo.Broker
 
             // The device id is passed in "B" format, which is braces around a hyphenated GUID. Any
             // missing link in the chain makes this call do nothing.
-            _deviceManager?.Client?.SettingsManager?.LaunchDeviceUI(this.Id.ToString("B"));
+            (_deviceManager?.Client as Client)?.SettingsManager?.LaunchDeviceUI(this.Id.ToString("B"));
         }
 
         public void SetDPIValue(int newDPIValue)

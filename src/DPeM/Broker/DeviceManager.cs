@@ -59,7 +59,7 @@ namespace JalraRix.DPeM.Broker
                 // the object.
                 if (id != Guid.Empty && !_physicalDevicesMap.ContainsKey(id))
                 {
-                    var type = (DeviceType)physicalDeviceComObject.Type;
+                    var type = (DeviceType)physicalDeviceComObject.type;
                     var physicalDevice = new PhysicalDevice(this, physicalDeviceComObject);
                     _physicalDevicesMap.Add(id, physicalDevice);
                     // Handlers run while the lock is held, so other threads reading Devices wait

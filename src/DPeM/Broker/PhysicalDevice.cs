@@ -48,7 +48,7 @@ namespace JalraRix.DPeM.Broker
 
                 // LogicalHODSensor devices are never tracked; they fall through with isCreated
                 // still false.
-                if ((DeviceType)logicalDeviceComObject.Type != DeviceType.LogicalHODSensor)
+                if ((DeviceType)logicalDeviceComObject.type != DeviceType.LogicalHODSensor)
                 {
                     logicalDevice = new LogicalDevice(_deviceManager, this, logicalDeviceComObject);
                     _logicalDevicesMap.Add(id, logicalDevice);
