@@ -1,0 +1,49 @@
+using DPeMClientRpcHelper.http_local_service;
+using JalraRix.DPeM.Broker;
+using System;
+using System.Threading;
+
+namespace JalraRix.DPeM.Broker.Example
+{
+    /// <summary>
+    /// Plays the service's part with the stand-in service and the UI's with the broker client.
+    /// </summary>
+    internal static class Program
+    {
+        private static void Main()
+        {
+            var service = new LocalService();
+            var dongle = new ServicePhysicalDevice((int)DeviceType.PhysicalDongle, "USB receiver");
+            var mouse = new ServiceLogicalDevice((int)DeviceType.LogicalMouse, "Mouse");
+            dongle.Attach(mouse);
+            service.deviceManager.Attach(dongle);
+            service.Start();
+
+            IClient client = null;
+            var connected = new ManualResetEventSlim();
+            Client.StatusEvent += (status, connectedClient) =>
+            {
+                Console.WriteLine("Status: " + status);
+                if (connectedClient != null)
+                {
+                    client = connectedClient;
+                    connected.Set();
+                }
+            };
+            Client.Start();
+
+            if (connected.Wait(TimeSpan.FromSeconds(10)))
+            {
+                foreach (IPhysicalDevice physicalDevice in client.DeviceManager.Devices)
+                {
+                    Console.WriteLine($"{physicalDevice.Type} {physicalDevice.Name} {physicalDevice.Id}");
+                    foreach (ILogicalDevice logicalDevice in physicalDevice.Devices)
+                        Console.WriteLine($"  {logicalDevice.Type} {logicalDevice.Name} {logicalDevice.Id}");
+                }
+            }
+
+            Client.Stop();
+            service.Stop();
+        }
+    }
+}
