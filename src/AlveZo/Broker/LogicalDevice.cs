@@ -63,11 +63,9 @@ namespace JalraRix.DPeM.Broker
             _isBatteryLevelSupported = (bool)_comObject.isBatteryLevelSupported;
             _isCollabsKeysSupported = (bool)_comObject.isCollabsKeysSupported;
             _totalNumberOfPaiedHostName = (int)_comObject.totalNumberOfPaiedHostName;
-            // The host name indices start at 2, so PairedHostName1 holds the name at index 2 and
-            // PairedHostName3 the name at index 4.
-            _pairedHostName1 = (string)_comObject.getPairedHostName(2);
-            _pairedHostName2 = (string)_comObject.getPairedHostName(3);
-            _pairedHostName3 = (string)_comObject.getPairedHostName(4);
+            _pairedHostName1 = (string)_comObject.getPairedHostName(1);
+            _pairedHostName2 = (string)_comObject.getPairedHostName(2);
+            _pairedHostName3 = (string)_comObject.getPairedHostName(3);
             _batteryLevel = (int)_comObject.batteryLevel;
             _thumbnailImageRawData = (byte[])_comObject.thumbnailImageRawData;
 
