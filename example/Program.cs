@@ -14,7 +14,11 @@ namespace JalraRix.DPeM.Broker.Example
         {
             var service = new LocalService();
             var dongle = new ServicePhysicalDevice((int)DeviceType.PhysicalDongle, "USB receiver");
-            var mouse = new ServiceLogicalDevice((int)DeviceType.LogicalMouse, "Mouse");
+            var mouse = new ServiceLogicalDevice((int)DeviceType.LogicalMouse, "Mouse")
+            {
+                isBatteryLevelSupported = true, batteryLevel = 85, isDPILevelSupported = true, dpiLevel = 2, isCollabsKeysSupported = true
+            };
+            mouse.PairedHostNames.AddRange(new[] { "Desk", "Laptop" });
             dongle.Attach(mouse);
             service.deviceManager.Attach(dongle);
             service.Start();
@@ -37,8 +41,14 @@ namespace JalraRix.DPeM.Broker.Example
                 foreach (IPhysicalDevice physicalDevice in client.DeviceManager.Devices)
                 {
                     Console.WriteLine($"{physicalDevice.Type} {physicalDevice.Name} {physicalDevice.Id}");
-                    foreach (ILogicalDevice logicalDevice in physicalDevice.Devices)
+                    foreach (ILogicalDevice2 logicalDevice in physicalDevice.Devices)
+                    {
                         Console.WriteLine($"  {logicalDevice.Type} {logicalDevice.Name} {logicalDevice.Id}");
+                        Console.WriteLine($"    battery {logicalDevice.BatteryLevel}% {logicalDevice.BatteryStatus}, DPI {logicalDevice.DpiLevelValue}");
+                        Console.WriteLine($"    Collabs keys hosts: {logicalDevice.PairedHostName1}, {logicalDevice.PairedHostName2}");
+                        logicalDevice.DpiLevelChanged += (device, dpi) => Console.WriteLine($"    DPI now {dpi}");
+                        logicalDevice.SetDPIValue(4);
+                    }
                 }
             }
 

@@ -46,6 +46,17 @@ namespace JalraRix.DPeM.Broker.Tests
             return connected.Client;
         }
 
+        /// <summary>
+        /// Attaches the logical device to a USB receiver, connects and hands over its broker device.
+        /// </summary>
+        public ILogicalDevice2 ConnectWith(ServiceLogicalDevice logicalDevice)
+        {
+            var receiver = new ServicePhysicalDevice((int)DeviceType.PhysicalDongle, "Receiver");
+            receiver.Attach(logicalDevice);
+            Service.deviceManager.Attach(receiver);
+            return (ILogicalDevice2)Connect().DeviceManager.Devices[0].Devices[0];
+        }
+
         public void Dispose()
         {
             Client.Stop();
