@@ -1,6 +1,7 @@
 using DPeMClientRpcHelper.http_local_service;
 using JalraRix.DPeM.Broker;
 using System;
+using System.Text;
 using System.Threading;
 
 namespace JalraRix.DPeM.Broker.Example
@@ -21,6 +22,8 @@ namespace JalraRix.DPeM.Broker.Example
             mouse.PairedHostNames.AddRange(new[] { "Desk", "Laptop" });
             dongle.Attach(mouse);
             service.deviceManager.Attach(dongle);
+            service.updateManager.updateMetadata = Encoding.UTF8.GetBytes(
+                "{\"version\":1,\"updates\":[{\"type\":1,\"severity\":2,\"newVersion\":\"1.2.3.4\",\"description\":\"Mouse firmware\"}]}");
             service.Start();
 
             IClient client = null;
@@ -48,8 +51,18 @@ namespace JalraRix.DPeM.Broker.Example
                         Console.WriteLine($"    Collabs keys hosts: {logicalDevice.PairedHostName1}, {logicalDevice.PairedHostName2}");
                         logicalDevice.DpiLevelChanged += (device, dpi) => Console.WriteLine($"    DPI now {dpi}");
                         logicalDevice.SetDPIValue(4);
+                        logicalDevice.LaunchUI();
                     }
                 }
+
+                // The update manager reads the metadata the service holds on a worker thread.
+                IUpdateManager updateManager = client.UpdateManager;
+                SpinWait.SpinUntil(() => updateManager.IsAnyUpdateAvailable, TimeSpan.FromSeconds(1));
+                foreach (IUpdateItem item in updateManager.AllUpdateItems)
+                    Console.WriteLine($"Update: {item.Type} {item.Severity} {item.NewVersion} {item.Description}");
+                client.DeviceManager.LaunchUI();
+                updateManager.LaunchUI();
+                Console.WriteLine("UIs asked for: " + string.Join(", ", service.appSettingsManager.LaunchedUIs));
             }
 
             Client.Stop();

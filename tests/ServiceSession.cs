@@ -1,6 +1,7 @@
 using DPeMClientRpcHelper.http_local_service;
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using Xunit;
 
 // Client is static, so the tests run one at a time.
@@ -55,6 +56,14 @@ namespace JalraRix.DPeM.Broker.Tests
             receiver.Attach(logicalDevice);
             Service.deviceManager.Attach(receiver);
             return (ILogicalDevice2)Connect().DeviceManager.Devices[0].Devices[0];
+        }
+
+        /// <summary>
+        /// Waits for what the library does on a worker thread, such as its first metadata read.
+        /// </summary>
+        public static void WaitUntil(Func<bool> condition)
+        {
+            Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(10)), "condition not met");
         }
 
         public void Dispose()
