@@ -17,8 +17,7 @@ namespace JalraRix.DPeM.Broker.RPC.Helper
         public static uint Connect(out dynamic comObject)
         {
             var connection = new RpcConnection();
-            uint result = connection.Connect(out object broker);
-            comObject = broker;
+            uint result = connection.Connect(out comObject);
             if (result == 0)
             {
                 _connection = connection;
