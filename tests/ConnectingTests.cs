@@ -1,3 +1,5 @@
+using DPeMClientRpcHelper.http_local_service;
+using System.Threading;
 using Xunit;
 
 namespace JalraRix.DPeM.Broker.Tests
@@ -38,6 +40,25 @@ namespace JalraRix.DPeM.Broker.Tests
             var connected = session.Next();
             Assert.Equal(ClientStatus.Connected, connected.Status);
             Assert.NotNull(connected.Client);
+        }
+
+        [Fact]
+        public void RetriesAfterAConnectThatThrows()
+        {
+            using var session = new ServiceSession();
+            var receiver = new ServicePhysicalDevice((int)DeviceType.PhysicalDongle, "Receiver");
+            var sensor = new ServiceLogicalDevice((int)DeviceType.LogicalHODSensor, "Sensor");
+            receiver.Attach(sensor);
+            session.Service.deviceManager.Attach(receiver);
+
+            // Releasing the skipped sensor throws here, and with it the first connect.
+            session.Service.Start();
+            Client.Start();
+            Assert.Equal(ClientStatus.Starting, session.Next().Status);
+            Thread.Sleep(500);
+
+            receiver.Detach(sensor);
+            Assert.Equal(ClientStatus.Connected, session.Next().Status);
         }
     }
 }

@@ -90,68 +90,75 @@ namespace JalraRix.DPeM.Broker
                     // a slow call never overlaps the next tick.
                     _connectionHelperTimer.Stop();
 
-                    if (_status == ClientStatus.Connected)
+                    try
                     {
-                        // A failed ping drops the connection; the next tick takes the connect
-                        // branch and retries.
-                        if (RPC.Helper.ConnectionHelper.Ping() != 0)
+                        if (_status == ClientStatus.Connected)
                         {
-                            _status = ClientStatus.ErrorDisconnected;
-                            StatusEvent?.Invoke(_status, null);
-
-                            if (_client != null)
-                            {
-                                _client.Dispose();
-                                _client = null;
-                            }
-
-                            RPC.Helper.ConnectionHelper.Disconnect();
-                        }
-                    }
-                    else
-                    {
-                        uint nativeHResult;
-                        dynamic comObject;
-
-                        nativeHResult = RPC.Helper.ConnectionHelper.Connect(out comObject);
-                        if (nativeHResult == 0)
-                        {
-                            _client = new Client(comObject);
-                            _status = ClientStatus.Connected;
-                            // Only the Connected event carries a client instance; every other
-                            // event passes null.
-                            StatusEvent?.Invoke(_status, (IClient)_client);
-                        }
-                        else if (nativeHResult == 1722)
-                        {
-                            // Failed retries repeat every 3 seconds, so the event is raised only
-                            // when the error kind changes, not on each attempt.
-                            if (_status != ClientStatus.ErrorDisconnected)
+                            // A failed ping drops the connection; the next tick takes the connect
+                            // branch and retries.
+                            if (RPC.Helper.ConnectionHelper.Ping() != 0)
                             {
                                 _status = ClientStatus.ErrorDisconnected;
                                 StatusEvent?.Invoke(_status, null);
-                            }
-                        }
-                        else if (nativeHResult == 5)
-                        {
-                            if (_status != ClientStatus.ErrorAccessDenied)
-                            {
-                                _status = ClientStatus.ErrorAccessDenied;
-                                StatusEvent?.Invoke(_status, null);
+
+                                if (_client != null)
+                                {
+                                    _client.Dispose();
+                                    _client = null;
+                                }
+
+                                RPC.Helper.ConnectionHelper.Disconnect();
                             }
                         }
                         else
                         {
-                            if (_status != ClientStatus.ErrorUnknow)
+                            uint nativeHResult;
+                            dynamic comObject;
+
+                            nativeHResult = RPC.Helper.ConnectionHelper.Connect(out comObject);
+                            if (nativeHResult == 0)
                             {
-                                _status = ClientStatus.ErrorUnknow;
-                                StatusEvent?.Invoke(_status, null);
+                                _client = new Client(comObject);
+                                _status = ClientStatus.Connected;
+                                // Only the Connected event carries a client instance; every other
+                                // event passes null.
+                                StatusEvent?.Invoke(_status, (IClient)_client);
+                            }
+                            else if (nativeHResult == 1722)
+                            {
+                                // Failed retries repeat every 3 seconds, so the event is raised only
+                                // when the error kind changes, not on each attempt.
+                                if (_status != ClientStatus.ErrorDisconnected)
+                                {
+                                    _status = ClientStatus.ErrorDisconnected;
+                                    StatusEvent?.Invoke(_status, null);
+                                }
+                            }
+                            else if (nativeHResult == 5)
+                            {
+                                if (_status != ClientStatus.ErrorAccessDenied)
+                                {
+                                    _status = ClientStatus.ErrorAccessDenied;
+                                    StatusEvent?.Invoke(_status, null);
+                                }
+                            }
+                            else
+                            {
+                                if (_status != ClientStatus.ErrorUnknow)
+                                {
+                                    _status = ClientStatus.ErrorUnknow;
+                                    StatusEvent?.Invoke(_status, null);
+                                }
                             }
                         }
                     }
-
-                    _connectionHelperTimer.Interval = 3000f;
-                    _connectionHelperTimer.Start();
+                    finally
+                    {
+                        // Restarted even when a call or the client's constructor throws, so the
+                        // next tick retries.
+                        _connectionHelperTimer.Interval = 3000f;
+                        _connectionHelperTimer.Start();
+                    }
                 }
             }
         }
