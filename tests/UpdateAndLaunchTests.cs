@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace JalraRix.DPeM.Broker.Tests
@@ -74,6 +75,28 @@ namespace JalraRix.DPeM.Broker.Tests
             updateManager.LaunchUI();
 
             Assert.Equal(new[] { "DeviceUI " + Guid.Parse(mouse.id).ToString("B"), "AddDeviceUI", "UpdatesUI" }, session.Service.appSettingsManager.LaunchedUIs);
+        }
+
+        [Fact]
+        public void AListReadWhileMetadataIsRebuiltOnTwoThreadsIsWhole()
+        {
+            using var session = new ServiceSession();
+            string item = "{\"type\":1,\"severity\":1}";
+            byte[] metadata = Encoding.UTF8.GetBytes("{\"version\":1,\"updates\":[" + string.Join(",", Enumerable.Repeat(item, 100)) + "]}");
+            session.Service.updateManager.updateMetadata = metadata;
+            IUpdateManager updateManager = session.Connect().UpdateManager;
+            ServiceSession.WaitUntil(() => updateManager.IsAnyUpdateAvailable);
+
+            // Two rebuilds at once, as the first read and a change event can run.
+            Task writers = Task.WhenAll(Task.Run(() => { for (int i = 0; i < 200; i++) session.Service.updateManager.updateMetadata = metadata; }),
+                Task.Run(() => { for (int i = 0; i < 200; i++) session.Service.updateManager.updateMetadata = metadata; }));
+            while (!writers.IsCompleted)
+            {
+                int count = 0;
+                foreach (IUpdateItem updateItem in updateManager.AllUpdateItems)
+                    count++;
+                Assert.Equal(100, count);
+            }
         }
     }
 }

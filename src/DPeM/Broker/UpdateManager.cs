@@ -2,6 +2,7 @@ using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 
@@ -27,10 +28,10 @@ namespace JalraRix.DPeM.Broker
         {
             get
             {
-                // Returns the live list, not a copy, so a caller enumerating it can see it cleared
-                // or refilled by a later metadata callback.
+                // A copy lets callers enumerate while a later metadata callback clears or refills
+                // the list.
                 lock (_allUpdateItems)
-                    return _allUpdateItems;
+                    return _allUpdateItems.ToList();
             }
         }
 
@@ -110,49 +111,41 @@ namespace JalraRix.DPeM.Broker
         /// </summary>
         private void OnUpdateMetadataChanged(byte[] updateMetadata)
         {
+            // The whole rebuild and the availability check run under one lock, so the first read
+            // and a change event cannot interleave and readers never see a partial list.
             lock (_allUpdateItems)
             {
                 _allUpdateItems.Clear();
-            }
 
-            if (updateMetadata.Length > 0)
-            {
-                // Note: Json parse
-                using (JsonDocument updatesMetaDataDoc = JsonDocument.Parse(new ReadOnlyMemory<byte>(updateMetadata), new JsonDocumentOptions() { }))
+                if (updateMetadata.Length > 0)
                 {
-                    JsonElement updatesMeta = updatesMetaDataDoc.RootElement;
-                    // Both "version" and "updates" must be present; otherwise the list stays
-                    // empty. "updates" must be a JSON array, or EnumerateArray throws.
-                    if (updatesMeta.TryGetProperty("version", out JsonElement updatesMetaVersion) && updatesMeta.TryGetProperty("updates", out JsonElement updatesMetaUpdates))
+                    // Note: Json parse
+                    using (JsonDocument updatesMetaDataDoc = JsonDocument.Parse(new ReadOnlyMemory<byte>(updateMetadata), new JsonDocumentOptions() { }))
                     {
-                        foreach (JsonElement updatesMetaItem in updatesMetaUpdates.EnumerateArray())
+                        JsonElement updatesMeta = updatesMetaDataDoc.RootElement;
+                        // Both "version" and "updates" must be present; otherwise the list stays
+                        // empty. "updates" must be a JSON array, or EnumerateArray throws.
+                        if (updatesMeta.TryGetProperty("version", out JsonElement updatesMetaVersion) && updatesMeta.TryGetProperty("updates", out JsonElement updatesMetaUpdates))
                         {
-                            // Every item receives the same top-level "version" number; GetInt32
-                            // throws if that value is not an integer fitting in 32 bits.
-                            UpdateItem updateItem = new UpdateItem(updatesMetaVersion.GetInt32(), updatesMetaItem);
-
-                            // Items are added one at a time, so a reader can briefly see a
-                            // partially filled list.
-                            lock (_allUpdateItems)
+                            foreach (JsonElement updatesMetaItem in updatesMetaUpdates.EnumerateArray())
                             {
+                                // Every item receives the same top-level "version" number; GetInt32
+                                // throws if that value is not an integer fitting in 32 bits.
+                                UpdateItem updateItem = new UpdateItem(updatesMetaVersion.GetInt32(), updatesMetaItem);
                                 _allUpdateItems.Add(updateItem);
                             }
                         }
                     }
                 }
-            }
 
-            bool isAnyUpdateAvailable;
-            lock (_allUpdateItems)
-            {
-                isAnyUpdateAvailable = _allUpdateItems.Count > 0;
-            }
-            // The event fires only on a change, e.g. false to true when the first item arrives,
-            // not on each metadata refresh.
-            if (_isAnyUpdateAvailable != isAnyUpdateAvailable)
-            {
-                _isAnyUpdateAvailable = isAnyUpdateAvailable;
-                IsAnyUpdateAvailableChanged?.Invoke(isAnyUpdateAvailable);
+                bool isAnyUpdateAvailable = _allUpdateItems.Count > 0;
+                // The event fires only on a change, e.g. false to true when the first item arrives,
+                // not on each metadata refresh.
+                if (_isAnyUpdateAvailable != isAnyUpdateAvailable)
+                {
+                    _isAnyUpdateAvailable = isAnyUpdateAvailable;
+                    IsAnyUpdateAvailableChanged?.Invoke(isAnyUpdateAvailable);
+                }
             }
         }
     }
