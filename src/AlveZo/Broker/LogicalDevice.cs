@@ -87,6 +87,16 @@ namespace JalraRix.DPeM.Broker
 
         protected override void Dispose(bool disposing)
         {
+            // The service's events are unsubscribed before the base class releases the COM object.
+            if (!_disposed && disposing)
+            {
+                _comObject.batteryLevelChanged -= new Action<int>(OnBatteryLevelChanged);
+                _comObject.collabsKeysButtonReport -= new Action<int>(OnCollabsKeyReport);
+                _comObject.rfDeviceActiveStatusChanged -= new Action(OnRfDeviceActiveStatusChanged);
+                _comObject.dpiLevelChanged -= new Action<int>(OnDpiLevelChanged);
+                _comObject.chargingStatusAndStateChanged -= new Action<int>(OnChargingStatusAndStateChanged);
+            }
+
             base.Dispose(disposing);
         }
 

@@ -74,6 +74,7 @@ namespace JalraRix.DPeM.Broker
                 if (disposing)
                 {
                     if (_comObject != null) {
+                        _comObject.firmwareVersionChanged -= new Action<UInt16>(OnFirmwareVersionChanged);
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(_comObject);
                         _comObject = null;
                     }

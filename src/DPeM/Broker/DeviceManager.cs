@@ -55,9 +55,9 @@ namespace JalraRix.DPeM.Broker
                 // Guid.Parse throws FormatException on a malformed id.
                 var id = Guid.Parse((string)physicalDeviceComObject.id);
 
-                // An empty id or one already in the map is rejected, and the caller then releases
-                // the object.
-                if (id != Guid.Empty && !_physicalDevicesMap.ContainsKey(id))
+                // An empty id, one already in the map or any id once the manager is disposed is
+                // rejected, and the caller then releases the object.
+                if (!_disposed && id != Guid.Empty && !_physicalDevicesMap.ContainsKey(id))
                 {
                     var type = (DeviceType)physicalDeviceComObject.type;
                     var physicalDevice = new PhysicalDevice(this, physicalDeviceComObject);
@@ -102,6 +102,9 @@ namespace JalraRix.DPeM.Broker
                 _disposed = true;
                 if (disposing)
                 {
+                    _comObject.physicalDeviceAdded -= (Action<string, dynamic>)OnPhysicalDeviceAdded;
+                    _comObject.physicalDeviceRemoved -= (Action<string>)OnPhysicalDeviceRemoved;
+
                     lock (_physicalDevicesMap)
                     {
                         foreach (var physicalDevice in _physicalDevicesMap.Values)

@@ -85,6 +85,9 @@ namespace JalraRix.DPeM.Broker
             {
                 if (disposing)
                 {
+                    _comObject.logicalDeviceAdded -= new Action<string, object>(OnLogicalDeviceAdded);
+                    _comObject.logicalDeviceRemoved -= new Action<string>(OnLogicalDeviceRemoved);
+
                     lock (_logicalDevicesMap)
                     {
                         foreach (var logicalDevice in _logicalDevicesMap.Values)

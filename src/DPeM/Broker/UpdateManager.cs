@@ -96,9 +96,9 @@ namespace JalraRix.DPeM.Broker
 
                     if (_comObject != null)
                     {
-                        // Releases the runtime callable wrapper now instead of waiting for garbage
-                        // collection; the event handler added in the constructor is not removed
-                        // here.
+                        // Removes the event handler added in the constructor, then releases the
+                        // runtime callable wrapper now instead of waiting for garbage collection.
+                        _comObject.updateMetadataChanged -= (Action<byte[]>)OnUpdateMetadataChanged;
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(_comObject);
                         _comObject = null;
                     }
