@@ -88,8 +88,8 @@ namespace JalraRix.DPeM.Broker.Tests
             ServiceSession.WaitUntil(() => updateManager.IsAnyUpdateAvailable);
 
             // Two rebuilds at once, as the first read and a change event can run.
-            Task writers = Task.WhenAll(Task.Run(() => { for (int i = 0; i < 200; i++) session.Service.updateManager.updateMetadata = metadata; }),
-                Task.Run(() => { for (int i = 0; i < 200; i++) session.Service.updateManager.updateMetadata = metadata; }));
+            Action rebuild = () => { for (int i = 0; i < 200; i++) session.Service.updateManager.updateMetadata = metadata; };
+            Task writers = Task.WhenAll(Task.Run(rebuild), Task.Run(rebuild));
             while (!writers.IsCompleted)
             {
                 int count = 0;
