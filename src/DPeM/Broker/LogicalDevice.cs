@@ -76,7 +76,7 @@ namespace JalraRix.DPeM.Broker
             // DpiLevelValue is filled only when DPI is supported; otherwise it stays 0.
             if(_isDPILevelSupported)
             {
-                GetDPILevalValue();
+                UpdateDpiLevelValue();
             }
 
             // Called after all fields are read so the initial status uses both the battery level
@@ -134,19 +134,19 @@ namespace JalraRix.DPeM.Broker
             this.CollabsKeysButtonReport?.Invoke(this, keyval);
         }
 
-        private void OnDpiLevelChanged(int dPIVal)
+        private void OnDpiLevelChanged(int newDpiLevel)
         {
             // Occurs when DPI level value changes
 
-            if (_disposed || _dpiLevel == dPIVal)
+            if (_disposed || _dpiLevel == newDpiLevel)
                 return;
 
             // Assign new value
 
-            _dpiLevel = dPIVal;
+            _dpiLevel = newDpiLevel;
             // DpiLevelValue must be refreshed before the event fires, because subscribers receive
             // the DPI value, not the level number.
-            GetDPILevalValue();
+            UpdateDpiLevelValue();
 
             // Dispatch event
 
@@ -159,16 +159,16 @@ namespace JalraRix.DPeM.Broker
             Console.WriteLine("a");
         }
 
-        private void OnChargingStatusAndStateChanged(int newchargingStatusAndState)
+        private void OnChargingStatusAndStateChanged(int newChargingStatusAndState)
         {
             // Occurs when charging state value changes
 
-            if (_disposed || _chargingStatusAndState == newchargingStatusAndState)
+            if (_disposed || _chargingStatusAndState == newChargingStatusAndState)
                 return;
 
             // Assign new value
 
-            _chargingStatusAndState = newchargingStatusAndState;
+            _chargingStatusAndState = newChargingStatusAndState;
 
             // Update battery status due to charging state value change
 
@@ -234,7 +234,7 @@ namespace JalraRix.DPeM.Broker
             this.BatteryStatusChanged?.Invoke(this, _batteryStatus);
         }
 
-        private void GetDPILevalValue()
+        private void UpdateDpiLevelValue()
         {
             // Levels 1-4 map to 1000, 1600, 2400 and 4000. Any other level leaves DpiLevelValue at
             // its previous value, which is 0 if it was never set.
