@@ -211,11 +211,11 @@ namespace JalraRix.DPeM.Broker
 
             // Charging bits win over the level band: a 0x60 state shows FullyCharged and a 0x20
             // state shows Charging, whatever the level is.
-            if ((_chargingStatusAndState & 0x60) == 0x60) // fully charged (0110 0000)
+            if ((_chargingStatusAndState & (int)ChargingStateMask.ChargingStateMaskFullCharged) == (int)ChargingStateMask.ChargingStateMaskFullCharged) // fully charged (0110 0000)
             {
                 newStatus = BatteryStatus.FullyCharged;
             }
-            else if ((_chargingStatusAndState & 0x20) == 0x20) // charging (0010 0000)
+            else if ((_chargingStatusAndState & (int)ChargingStateMask.ChargingStateMaskCharging) == (int)ChargingStateMask.ChargingStateMaskCharging) // charging (0010 0000)
             {
                 newStatus = BatteryStatus.Charging;
             }
