@@ -122,7 +122,7 @@ namespace JalraRix.DPeM.Broker
                                 _status = ClientStatus.Connected;
                                 // Only the Connected event carries a client instance; every other
                                 // event passes null.
-                                StatusEvent?.Invoke(_status, (IClient)_client);
+                                StatusEvent?.Invoke(_status, _client);
                             }
                             else if (nativeHResult == 1722)
                             {
