@@ -59,7 +59,6 @@ namespace JalraRix.DPeM.Broker
                 // rejected, and the caller then releases the object.
                 if (!_disposed && id != Guid.Empty && !_physicalDevicesMap.ContainsKey(id))
                 {
-                    var type = (DeviceType)physicalDeviceComObject.type;
                     var physicalDevice = new PhysicalDevice(this, physicalDeviceComObject);
                     _physicalDevicesMap.Add(id, physicalDevice);
                     // Handlers run while the lock is held, so other threads reading Devices wait
