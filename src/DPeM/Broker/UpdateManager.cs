@@ -37,7 +37,6 @@ namespace JalraRix.DPeM.Broker
 
         public IClient Client => _client;
 
-        private delegate void AsyncUpdateMetadataChanged(byte[] updateMetadata);
         public UpdateManager(Client client, dynamic comObject)
         {
             _client = client;
@@ -45,19 +44,14 @@ namespace JalraRix.DPeM.Broker
 
             // The event subscription goes through dynamic binding, so a missing member surfaces as
             // a RuntimeBinderException at run time rather than at compile time.
-            dynamic comAsDynamic = _comObject;
-
-            Action<byte[]> callback = OnUpdateMetadataChanged;
-
-            comAsDynamic.updateMetadataChanged += callback;
+            _comObject.updateMetadataChanged += (Action<byte[]>)OnUpdateMetadataChanged;
 
             // Reads the current metadata once on a worker thread so items exist without waiting
             // for the first change event; this callback can run concurrently with one raised by
             // the COM event.
-            AsyncUpdateMetadataChanged caller = new AsyncUpdateMetadataChanged(this.OnUpdateMetadataChanged);
             Task.Run(() =>
             {
-                caller.Invoke(_comObject.updateMetadata);
+                OnUpdateMetadataChanged(_comObject.updateMetadata);
             });
         }
         /// <summary>
