@@ -114,7 +114,7 @@ namespace JalraRix.DPeM.Broker
                 if (updateMetadata.Length > 0)
                 {
                     // Note: Json parse
-                    using (JsonDocument updatesMetaDataDoc = JsonDocument.Parse(new ReadOnlyMemory<byte>(updateMetadata), new JsonDocumentOptions() { }))
+                    using (JsonDocument updatesMetaDataDoc = JsonDocument.Parse(updateMetadata))
                     {
                         JsonElement updatesMeta = updatesMetaDataDoc.RootElement;
                         // Both "version" and "updates" must be present; otherwise the list stays
